@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Text;
 using Xunit;
 
 // The tests share the per-user folders below, so they run one at a time.
@@ -34,6 +35,26 @@ namespace NetSpot.Deployment.Tests {
             Directory.CreateDirectory(path);
 
             return (path);
+        }
+
+
+        /// <summary>
+        /// Writes a deployment of the files (names and texts in turns) into a new folder and returns
+        /// its manifest's address; the first file is the application's entry.
+        /// </summary>
+        public static Uri WriteDeployment(string version, params string[] files) {
+            string folder = Path.Combine(Root, Guid.NewGuid().ToString("N"));
+            StringBuilder manifest = new StringBuilder("<assembly xmlns=\"urn:schemas-microsoft-com:asm.v2\"><assemblyIdentity name=\"test.application\" version=\"" + version + "\" />");
+
+
+            for (int i = 0; i < files.Length; i += 2) {
+                Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(folder, files[i])));
+                File.WriteAllText(Path.Combine(folder, files[i]), files[i + 1]);
+                manifest.Append("<dependency><dependentAssembly codebase=\"" + files[i] + "\" size=\"" + Encoding.UTF8.GetByteCount(files[i + 1]) + "\" /></dependency>");
+            }
+            File.WriteAllText(Path.Combine(folder, "test.application"), manifest.Append("</assembly>").ToString());
+
+            return (new Uri(Path.Combine(folder, "test.application")));
         }
     }
 }
