@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using System.Text;
 using Xunit;
 
@@ -55,6 +57,34 @@ namespace NetSpot.Deployment.Tests {
             File.WriteAllText(Path.Combine(folder, "test.application"), manifest.Append("</assembly>").ToString());
 
             return (new Uri(Path.Combine(folder, "test.application")));
+        }
+
+        /// <summary>
+        /// Starts the stand-in server on a free port of this machine, storing reports in a new
+        /// folder; returns the server's address.
+        /// </summary>
+        public static Uri StartServer(out string reportsFolder, out HttpListener server) {
+            string prefix = "http://localhost:" + FreePort() + "/";
+
+
+            reportsFolder = Path.Combine(Root, Guid.NewGuid().ToString("N"));
+            server = Stubs.Server.Start(prefix, Root, reportsFolder);
+
+            return (new Uri(prefix));
+        }
+        /// <summary>
+        /// Returns a port of this machine that nothing listens on.
+        /// </summary>
+        public static int FreePort() {
+            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+
+
+            listener.Start();
+            try {
+                return (((IPEndPoint) listener.LocalEndpoint).Port);
+            } finally {
+                listener.Stop();
+            }
         }
     }
 }
