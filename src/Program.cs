@@ -155,10 +155,10 @@ namespace NetSpot.Deployment {
             switch (state) {
                 case MainViewState.Preparation:
                     Print(Lang.MW_DOWNLOADING_DEPLOYMENT_INFO);
-                    Print("[" + Lang.MW_CANCEL_BUTTON_TEXT + "] [" + Lang.MW_EXIT_BUTTON_TEXT + "]");
+                    PrintButtons(Lang.MW_CANCEL_BUTTON_TEXT, Lang.MW_EXIT_BUTTON_TEXT);
                     break;
                 case MainViewState.Deployment:
-                    Print("[" + Lang.MW_CANCEL_BUTTON_TEXT + "] [" + Lang.MW_EXIT_BUTTON_TEXT + "]");
+                    PrintButtons(Lang.MW_CANCEL_BUTTON_TEXT, Lang.MW_EXIT_BUTTON_TEXT);
                     break;
                 case MainViewState.Confirmation:
                     Print(string.Format(Lang.MW_DEPLOY_QUESTION.Replace("%NETSPOT_PRODUCT_NAME%", Lang.MW_PRODUCT_NAME),
@@ -195,7 +195,7 @@ namespace NetSpot.Deployment {
                 string line;
 
 
-                Print("[" + string.Join("] [", buttons) + "]");
+                PrintButtons(buttons);
                 line = TakeLine();
                 if (line == null) {
                     return (Lang.MW_EXIT_BUTTON_TEXT);
@@ -227,6 +227,9 @@ namespace NetSpot.Deployment {
         /// </summary>
         private static void Print(string text) {
             Console.WriteLine(text.Replace("\\n", Environment.NewLine));
+        }
+        private static void PrintButtons(params string[] buttons) {
+            Console.WriteLine("[" + string.Join("] [", buttons) + "]");
         }
         private static string FormatVersion(Version version) {
             return (string.Format(Lang.MW_VERSION_PATTERN, version.Major, version.Minor, version.Build, version.Revision));

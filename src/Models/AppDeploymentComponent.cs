@@ -58,7 +58,7 @@ namespace NetSpot.Deployment.Models {
             }
             Begin(m_State != AppDeploymentComponentState.Deployed);
 
-            return (PrepareCoreAsync(uri));
+            return (RunAsync(() => PrepareCoreAsync(uri), AppDeploymentComponentErrorCode.DownloadManifestFail));
         }
         #endregion
         #region Метод: DeployAsync
@@ -66,7 +66,7 @@ namespace NetSpot.Deployment.Models {
         public Task<IAppDeploymentComponentResult> DeployAsync() {
             Begin(m_State == AppDeploymentComponentState.Prepared);
 
-            return (DeployCoreAsync());
+            return (RunAsync(DeployCoreAsync, AppDeploymentComponentErrorCode.DownloadFilesFail));
         }
         #endregion
         #region Метод: Cancel
@@ -108,61 +108,61 @@ namespace NetSpot.Deployment.Models {
                 m_IsCanceled = false;
             }
         }
-        private async Task<IAppDeploymentComponentResult> PrepareCoreAsync(Uri uri) {
+        /// <summary>
+        /// Выполняет операцию, сопоставляя ее исключения кодам ошибок, и по окончании снимает признак занятости.
+        /// </summary>
+        /// <param name="operation">Операция.</param>
+        /// <param name="downloadFail">Код ошибки скачивания для этой операции.</param>
+        private async Task<IAppDeploymentComponentResult> RunAsync(Func<Task<IAppDeploymentComponentResult>> operation, AppDeploymentComponentErrorCode downloadFail) {
             try {
-                InPlaceHostingManager host;
-                IAppDeploymentComponentResult result;
-
-
-                try {
-                    host = new InPlaceHostingManager(uri, false);
-                } catch (PlatformNotSupportedException exc) {
-                    return (new AppDeploymentComponentResult(AppDeploymentComponentErrorCode.PlatformObsolete, exc));
-                } catch (ArgumentException exc) {
-                    return (new AppDeploymentComponentResult(AppDeploymentComponentErrorCode.UriFormat, exc));
-                }
-                host.GetManifestCompleted += OnHostCompleted;
-                host.DownloadApplicationCompleted += OnHostCompleted;
-                host.DownloadProgressChanged += OnHostProgressChanged;
-                lock (m_SyncRoot) {
-                    m_Host = host;
-                    m_State = AppDeploymentComponentState.Initialized;
-                }
-
-                result = await WaitAsync(host.GetManifestAsync, AppDeploymentComponentErrorCode.DownloadManifestFail);
-                if (result.ErrorCode == AppDeploymentComponentErrorCode.None) {
-                    host.AssertApplicationRequirements(true);
-
-                    m_AvailableVersion = ((GetManifestCompletedEventArgs) m_Completion.Task.Result).Version;
-                    m_State = AppDeploymentComponentState.Prepared;
-                }
-
-                return (result);
+                return (await operation());
             } catch (Exception exc) {
-                return (new AppDeploymentComponentResult(GetErrorCode(exc, AppDeploymentComponentErrorCode.DownloadManifestFail), exc));
+                return (new AppDeploymentComponentResult(GetErrorCode(exc, downloadFail), exc));
             } finally {
                 lock (m_SyncRoot) {
                     m_IsBusy = false;
                 }
             }
         }
-        private async Task<IAppDeploymentComponentResult> DeployCoreAsync() {
+        private async Task<IAppDeploymentComponentResult> PrepareCoreAsync(Uri uri) {
+            InPlaceHostingManager host;
+            IAppDeploymentComponentResult result;
+
+
             try {
-                IAppDeploymentComponentResult result = await WaitAsync(m_Host.DownloadApplicationAsync, AppDeploymentComponentErrorCode.DownloadFilesFail);
-
-
-                if (result.ErrorCode == AppDeploymentComponentErrorCode.None) {
-                    m_State = AppDeploymentComponentState.Deployed;
-                }
-
-                return (result);
-            } catch (Exception exc) {
-                return (new AppDeploymentComponentResult(GetErrorCode(exc, AppDeploymentComponentErrorCode.DownloadFilesFail), exc));
-            } finally {
-                lock (m_SyncRoot) {
-                    m_IsBusy = false;
-                }
+                host = new InPlaceHostingManager(uri, false);
+            } catch (PlatformNotSupportedException exc) {
+                return (new AppDeploymentComponentResult(AppDeploymentComponentErrorCode.PlatformObsolete, exc));
+            } catch (ArgumentException exc) {
+                return (new AppDeploymentComponentResult(AppDeploymentComponentErrorCode.UriFormat, exc));
             }
+            host.GetManifestCompleted += OnHostCompleted;
+            host.DownloadApplicationCompleted += OnHostCompleted;
+            host.DownloadProgressChanged += OnHostProgressChanged;
+            lock (m_SyncRoot) {
+                m_Host = host;
+                m_State = AppDeploymentComponentState.Initialized;
+            }
+
+            result = await WaitAsync(host.GetManifestAsync, AppDeploymentComponentErrorCode.DownloadManifestFail);
+            if (result.ErrorCode == AppDeploymentComponentErrorCode.None) {
+                host.AssertApplicationRequirements(true);
+
+                m_AvailableVersion = ((GetManifestCompletedEventArgs) m_Completion.Task.Result).Version;
+                m_State = AppDeploymentComponentState.Prepared;
+            }
+
+            return (result);
+        }
+        private async Task<IAppDeploymentComponentResult> DeployCoreAsync() {
+            IAppDeploymentComponentResult result = await WaitAsync(m_Host.DownloadApplicationAsync, AppDeploymentComponentErrorCode.DownloadFilesFail);
+
+
+            if (result.ErrorCode == AppDeploymentComponentErrorCode.None) {
+                m_State = AppDeploymentComponentState.Deployed;
+            }
+
+            return (result);
         }
         /// <summary>
         /// Запускает асинхронную операцию хоста и ждет ее завершения не дольше таймаута; по таймауту хост отменяется.
