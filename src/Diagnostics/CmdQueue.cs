@@ -64,8 +64,9 @@ namespace NetSpot.Deployment.Diagnostics {
         /// </summary>
         public void Dispose() {
             if (!m_IsDisposed) {
-                // Interrupt is only delivered when the performer blocks or is waiting; a command
-                // already running finishes first, and commands still queued are dropped.
+                // Interrupt is only delivered when the performer blocks or is waiting; a running
+                // command that blocks stops there, one that doesn't finishes first, and commands
+                // still queued are dropped.
                 m_Performer.Interrupt();
                 m_Performer = null;
 
@@ -144,8 +145,10 @@ namespace NetSpot.Deployment.Diagnostics {
         private void Run() {
             // The lock is held for the whole loop and released only while waiting or while running
             // a command, so Enqueue can add work during a long command.
+            bool isLocked = false;
+
             try {
-                Monitor.Enter(m_SyncRoot);
+                Monitor.Enter(m_SyncRoot, ref isLocked);
 
                 while (true) {
                     if (m_Cmds.Count == 0) {
@@ -163,23 +166,28 @@ namespace NetSpot.Deployment.Diagnostics {
                         // The lock is released before the command runs so a command that enqueues
                         // into this same queue does not deadlock.
                         Monitor.Exit(m_SyncRoot);
+                        isLocked = false;
                         try {
                             // Exceptions from a command are swallowed so one failing command
-                            // cannot stop the performer thread.
+                            // cannot stop the performer thread; an interrupt from Dispose stops it.
                             cmd.Do();
+                        } catch (ThreadInterruptedException) {
+                            throw;
                         } catch (Exception) {
                         }
                         // Re-entered before looping so the count check and Dequeue above always
                         // run under the lock.
-                        Monitor.Enter(m_SyncRoot);
+                        Monitor.Enter(m_SyncRoot, ref isLocked);
                     }
                 }
             } catch (ThreadInterruptedException) {
                 return;
             } finally {
-                // Reached on interrupt both while waiting and between commands; in both cases the
-                // lock is held at that point, so this Exit is balanced.
-                Monitor.Exit(m_SyncRoot);
+                // Reached on interrupt while waiting, while running a command or while re-entering
+                // the lock; the lock is let go only where it is held.
+                if (isLocked) {
+                    Monitor.Exit(m_SyncRoot);
+                }
             }
         }
 

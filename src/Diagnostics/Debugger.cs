@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Threading;
 
 
 namespace NetSpot.Deployment.Diagnostics {
@@ -416,8 +417,15 @@ namespace NetSpot.Deployment.Diagnostics {
                 if (m_IsRepositoryInitialized) {
                     #region Остановка очереди
                     // Waits for every queued record to be written before the stream is closed
-                    // under it.
-                    m_CmdQueue.Wait(); 
+                    // under it. New records are refused from here on, and the lock is let go
+                    // meanwhile, so a Logged handler that calls Log or reads Content can end.
+                    m_IsRepositoryInitialized = false;
+                    Monitor.Exit(m_SyncRoot);
+                    try {
+                        m_CmdQueue.Wait();
+                    } finally {
+                        Monitor.Enter(m_SyncRoot);
+                    }
 
                     m_CmdQueue.Dispose();
                     m_CmdQueue = null;
@@ -478,7 +486,11 @@ namespace NetSpot.Deployment.Diagnostics {
                             header = Path.GetFileName(appliedDescriptor.Path);
                             builder.AppendLine("========================= " + header + ":");
                             try {
-                                text = File.ReadAllText(appliedDescriptor.Path);
+                                // Opened sharing writes, since another instance may hold its own
+                                // file open for writing.
+                                using (StreamReader reader = new StreamReader(new FileStream(appliedDescriptor.Path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))) {
+                                    text = reader.ReadToEnd();
+                                }
                             } catch (Exception exc) {
                                 WriteExceptionToDebug(exc);
 

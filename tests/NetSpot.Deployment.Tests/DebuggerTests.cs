@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using NetSpot.Deployment.Diagnostics;
 using NetSpot.Deployment.Localization;
@@ -78,6 +79,66 @@ namespace NetSpot.Deployment.Tests {
 
             debugger.CloseRepository(reset: true);
             Assert.Empty(Directory.GetFiles(m_LogFolder, "ns_*.log"));
+        }
+
+        [Fact]
+        public void CloseRepositoryEndsWhileALoggedHandlerLogs() {
+            Debugger debugger = new Debugger();
+            ManualResetEventSlim closing = new ManualResetEventSlim();
+
+            debugger.Logged += delegate(object sender, LogEventArgs args) {
+                if (args.FormattedRecord.Contains("first")) {
+                    closing.Wait(5000);
+                    Thread.Sleep(200);
+                    debugger.Log(ImportanceType.Info, "from the handler");
+                }
+            };
+            debugger.InitRepository();
+            debugger.Log(ImportanceType.Info, "first");
+
+            Thread closer = new Thread(delegate() {
+                closing.Set();
+                debugger.CloseRepository();
+            });
+            closer.IsBackground = true;
+            closer.Start();
+            Assert.True(closer.Join(5000));
+        }
+
+        [Fact]
+        public void QueueStopsWhenInterruptedWhileItWaitsForItsLockAfterACommand() {
+            CmdQueue queue = new CmdQueue();
+            BindingFlags flags = BindingFlags.NonPublic | BindingFlags.Instance;
+            object syncRoot = typeof(CmdQueue).GetField("m_SyncRoot", flags).GetValue(queue);
+            Thread ownPerformer = (Thread) typeof(CmdQueue).GetField("m_Performer", flags).GetValue(queue);
+            ManualResetEventSlim running = new ManualResetEventSlim();
+            ManualResetEventSlim release = new ManualResetEventSlim();
+            Exception crash = null;
+            // The performer's loop runs on a thread of the test's, so that its exception is seen
+            // here: the test host hides exceptions unhandled on other threads.
+            Thread performer = new Thread(delegate() {
+                try {
+                    typeof(CmdQueue).GetMethod("Run", flags).Invoke(queue, null);
+                } catch (TargetInvocationException exc) {
+                    crash = exc.InnerException;
+                }
+            });
+
+            queue.Dispose();
+            Assert.True(ownPerformer.Join(5000));
+            performer.Start();
+            queue.Enqueue(delegate {
+                running.Set();
+                release.Wait();
+            });
+            Assert.True(running.Wait(5000));
+            lock (syncRoot) {
+                release.Set();
+                Thread.Sleep(200);
+                performer.Interrupt();
+            }
+            Assert.True(performer.Join(5000));
+            Assert.Null(crash);
         }
 
         [Fact]
