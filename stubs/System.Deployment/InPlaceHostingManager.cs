@@ -201,8 +201,20 @@ namespace System.Deployment.Application {
                 if (m_IsCanceled) {
                     throw (new WebException("The operation was canceled.", WebExceptionStatus.RequestCanceled));
                 }
-                m_Request = WebRequest.Create(uri);
-                using (WebResponse response = m_Request.GetResponse())
+                WebRequest request = WebRequest.Create(uri);
+                IAsyncResult pending;
+
+                m_Request = request;
+                pending = request.BeginGetResponse(null, null);
+                // Mono loses an Abort that comes while the connection is being made, so a cancel
+                // is also looked for while the response is awaited.
+                while (!pending.AsyncWaitHandle.WaitOne(100)) {
+                    if (m_IsCanceled) {
+                        request.Abort();
+                        throw (new WebException("The operation was canceled.", WebExceptionStatus.RequestCanceled));
+                    }
+                }
+                using (WebResponse response = request.EndGetResponse(pending))
                 using (Stream source = response.GetResponseStream())
                 using (MemoryStream target = new MemoryStream()) {
                     source.CopyTo(target);
