@@ -436,8 +436,6 @@ namespace NetSpot.Deployment.Diagnostics {
                     m_CurrentLogFilePath = null;
                     m_Content = null;
 
-                    m_IsRepositoryInitialized = false;
-
 
                     // Reset deletes every ns_*.log file in the folder, including files belonging
                     // to other instances that are not currently open.
